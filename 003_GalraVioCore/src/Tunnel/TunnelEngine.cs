@@ -223,7 +223,7 @@ public sealed class TunnelEngine : IDisposable
             // Waits for the loop, up to its own timeout, and for the processes to be disposed
             // before DNS is flushed.
             await old.StopAsync().ConfigureAwait(false);
-            if (_o.Inbound == CoreInbound.TunInterface) FlushDns();
+            if (_o.Inbound == CoreInbound.Tun) FlushDns();
         }
         if (idle) Idle();
         if (publishDisconnected) Publish(TunnelStatus.Disconnected);
@@ -801,7 +801,7 @@ public sealed class TunnelEngine : IDisposable
                     O.XrayExePath);
                 // Only TUN mode hands Xray the physical adapter for reaching the server; otherwise
                 // it gets null.
-                var upstreamInterface = O.Inbound == CoreInbound.TunInterface
+                var upstreamInterface = O.Inbound == CoreInbound.Tun
                     ? FindUpstreamInterface(serverIp) : null;
                 var xrayConfig = XrayConfigBuilder.BuildJson(
                     key,

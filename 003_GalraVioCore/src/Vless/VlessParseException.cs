@@ -5,5 +5,7 @@ namespace GalraVio.Core.Vless;
 
 public sealed class VlessParseException : Exception
 {
+    public VlessParseException(VlessParseError error, string message) : base(message) => Error = error;
+
     public VlessParseError Error { get; }
 }

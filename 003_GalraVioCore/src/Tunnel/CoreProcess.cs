@@ -1,0 +1,85 @@
+/*
+ * One running core executable: sing-box started with its config file and run folder, or Xray fed
+ * its config through stdin so the server details never touch the disk. The last lines of stderr
+ * are kept for error reports; Dispose kills the whole process tree.
+ */
+using System.Diagnostics;
+using GalraVio.Core.Logging;
+
+namespace GalraVio.Core.Tunnel;
+
+public sealed class CoreProcess : IDisposable
+{
+    private const int TailLines = 50;
+    private readonly Process _process;
+    private readonly Queue<string> _stderr = new();
+
+    private CoreProcess(Process process, FileLog log)
+    {
+        _process = process;
+        _process.ErrorDataReceived += (_, e) =>
+        {
+            if (e.Data is null) return;
+            lock (_stderr)
+            {
+                _stderr.Enqueue(e.Data);
+                if (_stderr.Count > TailLines) _stderr.Dequeue();
+            }
+        };
+        _process.OutputDataReceived += (_, _) => { };
+        _process.BeginErrorReadLine();
+        _process.BeginOutputReadLine();
+        log.Info("core", $"started {Path.GetFileName(process.StartInfo.FileName)} pid={process.Id}");
+    }
+
+    /// <summary>sing-box: <c>run -c &lt;config&gt; -D &lt;runDir&gt;</c>.</summary>
+    public static CoreProcess Start(string exe, string configPath, string runDir, FileLog log) =>
+        new(Launch(exe, runDir, false, "run", "-c", configPath, "-D", runDir), log);
+
+    /// <summary>Xray: <c>run -config stdin:</c>, with the JSON written to its stdin.</summary>
+    public static CoreProcess StartXray(string exe, string configJson, string runDir, FileLog log)
+    {
+        var process = Launch(exe, runDir, true, "run", "-config", "stdin:");
+        process.StandardInput.Write(configJson);
+        process.StandardInput.Close();
+        return new CoreProcess(process, log);
+    }
+
+    private static Process Launch(string exe, string runDir, bool stdin, params string[] args)
+    {
+        var psi = new ProcessStartInfo(exe)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            WorkingDirectory = runDir,
+            RedirectStandardInput = stdin,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        return Process.Start(psi) ?? throw new InvalidOperationException(Path.GetFileName(exe) + " did not start");
+    }
+
+    public bool HasExited => _process.HasExited;
+
+    public int? ExitCode => _process.HasExited ? _process.ExitCode : null;
+
+    public string StderrTail
+    {
+        get { lock (_stderr) return string.Join("\n", _stderr); }
+    }
+
+    public void Dispose()
+    {
+        try
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill(entireProcessTree: true);
+                _process.WaitForExit(5000);
+            }
+        }
+        catch (InvalidOperationException) { }
+        _process.Dispose();
+    }
+}
