@@ -1,0 +1,109 @@
+using GalraVio.Core.Ipc;
+using GalraVio.Core.Logging;
+using GalraVio.Core.Tunnel;
+
+namespace GalraVio.Tests.Core;
+
+public class TunnelEngineTests
+{
+    private static readonly string Cores = Path.Combine(AppContext.BaseDirectory, "core");
+
+    private static ConnectRequest Request(string url, long fetchedAgo = 5, long expiresIn = 110, string app = @"C:\Games")
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        return new ConnectRequest
+        {
+            AccessUrls = [url], ProfilesFetchedAt = now - fetchedAgo, ProfilesExpiresAt = now + expiresIn,
+            FileId = 9, Country = "DE", SplitMode = SplitMode.Exclude,
+            Apps = [new AppMatchDto { Kind = AppMatchKind.Folder, Value = app }],
+        };
+    }
+
+    private static (TunnelEngine Engine, StatusLog Log, string RunDir) Engine(string coreDir, Action<int>? ready = null, Action? idle = null)
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var engine = new TunnelEngine(new FileLog(Path.Combine(dir, "engine.log"), 1 << 20), new TunnelEngineOptions
+        {
+            Inbound = CoreInbound.SystemProxy,
+            RunDir = Path.Combine(dir, "run"),
+            CoreLogPath = Path.Combine(dir, "logs", "core.log"),
+            CoreExePath = Path.Combine(coreDir, "sing-box.exe"),
+            OnReady = ready,
+            OnIdle = idle,
+        });
+        var log = new StatusLog();
+        engine.StatusChanged += log.Add;
+        return (engine, log, Path.Combine(dir, "run"));
+    }
+
+    [Fact]
+    public async Task Connects_through_the_cores_carries_traffic_and_disconnects()
+    {
+        int? readyPort = null;
+        var idled = false;
+        var (engine, log, runDir) = Engine(Cores, port => readyPort = port, () => idled = true);
+        using var _ = engine;
+
+        Assert.Null(await engine.ConnectAsync(Request(Links.For("127.0.0.1"))));
+        var connected = await log.WaitFor(s => s.State == TunnelState.Connected);
+        Assert.Equal(TunnelState.Connecting, log.Seen[0].State);
+        Assert.NotNull(connected.PingMs);
+        Assert.Equal(9, connected.FileId);
+        Assert.Equal("DE", connected.Country);
+        Assert.Equal(SplitKey.Of(SplitMode.Exclude, [new AppMatchDto { Kind = AppMatchKind.Folder, Value = @"C:\Games" }]), connected.SplitKey);
+        Assert.True(readyPort > 0);
+        Assert.True(File.Exists(Path.Combine(runDir, "config.json")));
+        await log.WaitFor(s => s.State == TunnelState.Connected && s.Tx > 0 && s.Rx > 0);
+
+        await engine.DisconnectAsync();
+        Assert.Equal([TunnelState.Disconnecting, TunnelState.Disconnected], log.Seen.TakeLast(2).Select(s => s.State));
+        Assert.True(idled);
+        Assert.False(File.Exists(Path.Combine(runDir, "config.json")));
+    }
+
+    [Fact]
+    public async Task Bad_requests_are_refused_before_a_session_starts()
+    {
+        var (engine, log, _) = Engine(Cores);
+        using var _engine = engine;
+        Assert.Equal("BAD_KEY", await engine.ConnectAsync(Request("vless://junk")));
+        Assert.Equal("BAD_KEY", await engine.ConnectAsync(Request(Links.For("127.0.0.1")) with
+            { AccessUrls = Enumerable.Range(0, 17).Select(i => Links.For($"10.0.0.{i}")).ToArray() }));
+        Assert.Equal("PROFILES_EXPIRED", await engine.ConnectAsync(Request(Links.For("127.0.0.1"), fetchedAgo: 300, expiresIn: -200)));
+        Assert.Equal("BAD_REQUEST", await engine.ConnectAsync(Request(Links.For("127.0.0.1"), app: @"C:\")));
+        Assert.Empty(log.Seen);
+    }
+
+    [Fact]
+    public async Task Missing_or_broken_cores_end_in_an_error_without_retrying()
+    {
+        var missing = Engine(Path.Combine(Path.GetTempPath(), "no-such-core-dir"));
+        using (missing.Engine)
+        {
+            Assert.Null(await missing.Engine.ConnectAsync(Request(Links.For("127.0.0.1"))));
+            var error = await missing.Log.WaitFor(s => s.State == TunnelState.Error, 10);
+            Assert.Equal("CORE_MISSING", error.ErrorCode);
+            Assert.False(error.Retriable);
+        }
+
+        var unstartable = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(unstartable, "sing-box.exe"), "");
+        File.WriteAllText(Path.Combine(unstartable, "xray.exe"), "");
+        var exiting = Directory.CreateTempSubdirectory().FullName;
+        File.Copy(Path.Combine(Cores, "xray.exe"), Path.Combine(exiting, "xray.exe"));
+        File.WriteAllText(Path.Combine(exiting, "sing-box.exe"), "#!/bin/sh\necho 'FATAL start service' >&2\nexit 1\n");
+        File.SetUnixFileMode(Path.Combine(exiting, "sing-box.exe"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+
+        foreach (var dir in new[] { unstartable, exiting })
+        {
+            var broken = Engine(dir);
+            using (broken.Engine)
+            {
+                Assert.Null(await broken.Engine.ConnectAsync(Request(Links.For("127.0.0.1"))));
+                var error = await broken.Log.WaitFor(s => s.State == TunnelState.Error, 20);
+                Assert.Equal("ENGINE_START_FAILED", error.ErrorCode);
+                Assert.True(error.ProfilesExhausted);
+            }
+        }
+    }
+}
