@@ -340,9 +340,9 @@ internal sealed class UpdateManager(FileLog log)
 
         // Success needs a good exit code and a service build that has reached the new code.
         var ok = (exit == 0 || exit == 3010) && OwConstants.VersionCode >= code;
-        // For example, exit 3010 with the service already at or above the target gives Done, while
+        // For example, exit 3010 with the service already at or above the target gives Completed, while
         // exit 0 with the service still on an older code gives Failed.
-        if (ok) Report(new UpdateProgress { Stage = UpdateStage.Done, VersionCode = code });
+        if (ok) Report(new UpdateProgress { Stage = UpdateStage.Completed, VersionCode = code });
         else Fail(code, "INSTALL_FAILED", $"exit {exit}, service code {OwConstants.VersionCode}, see {Path.GetFileName(InstallerLog(code))}");
         // Runs on both outcomes; the marker was written before the installer started.
         RelaunchFromMarker(_log, ignoreAge: true, failed: !ok);
