@@ -66,7 +66,7 @@ public sealed partial class ApiClient
         // it rather than replacing its last segment.
         _http = new HttpClient(handler)
         {
-            BaseAddress = new Uri("https://api.service.example/api/v1/"),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("GALRAVIO_API_URL") ?? OwConstants.ApiBaseUrl),
             Timeout = TimeSpan.FromSeconds(30),
         };
         _http.DefaultRequestHeaders.Accept.Add(

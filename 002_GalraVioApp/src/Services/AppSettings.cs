@@ -13,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using GalraVio.App.Models;
 using GalraVio.Core;
 
 namespace GalraVio.App.Services;

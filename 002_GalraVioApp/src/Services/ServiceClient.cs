@@ -107,7 +107,7 @@ public sealed class ServiceClient : ITunnel, IDisposable
                 await reader;
             }
             catch (OperationCanceledException) when (_cts.IsCancellationRequested) { break; }
-            catch (Exception ex) when (ex is TimeoutException or IOException
+            catch (Exception ex) when (ex is System.TimeoutException or IOException
                 or OperationCanceledException or UnauthorizedAccessException)
             {
                 // служба не установлена или не отвечает
@@ -239,7 +239,7 @@ public sealed class ServiceClient : ITunnel, IDisposable
         // The default wait is 30 seconds; on timeout the entry is removed so that a late reply is
         // ignored.
         try { return await tcs.Task.WaitAsync(timeout ?? TimeSpan.FromSeconds(30)); }
-        catch (TimeoutException) { _pending.TryRemove(id, out _); throw new BridgeException("SERVICE_UNAVAILABLE", "service timeout"); }
+        catch (System.TimeoutException) { _pending.TryRemove(id, out _); throw new BridgeException("SERVICE_UNAVAILABLE", "service timeout"); }
     }
 
     public async Task<string?> ConnectAsync(ConnectRequest request)

@@ -230,7 +230,7 @@ public sealed class Updater : IDisposable
         // Asynchronous continuations keep InstallAsync's continuation from running inline on the
         // thread that raises the service events.
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        // Downloading forwards progress. Installing or Succeeded completes the wait, since the
+        // Downloading forwards progress. Installing or Completed completes the wait, since the
         // service now owns the install. Failed completes it with the mapped error.
         void OnState(UpdateProgress? p)
         {
@@ -239,7 +239,7 @@ public sealed class Updater : IDisposable
             {
                 case UpdateStage.Downloading: progress(p.Received, p.Total); break;
                 case UpdateStage.Installing:
-                case UpdateStage.Succeeded: done.TrySetResult(); break;
+                case UpdateStage.Completed: done.TrySetResult(); break;
                 case UpdateStage.Failed: done.TrySetException(FailedUpdate(p.Error)); break;
             }
         }
@@ -321,7 +321,7 @@ public sealed class Updater : IDisposable
         // While a local installer or wrapper is in use, the service's view is ignored entirely.
         if (_usingLocalInstaller || Volatile.Read(ref _localInstall) is not null) return;
         // Drops stale service states. Example: with the running code at 120, a report for 119 is
-        // dropped; Succeeded for 120 is dropped as the leftover of the install that produced this
+        // dropped; Completed for 120 is dropped as the leftover of the install that produced this
         // build; Installing for 120 is kept. A code of 0 fails the pattern and passes through.
         if (update?.VersionCode is > 0 and var code &&
             (code < OwConstants.VersionCode ||
@@ -495,7 +495,7 @@ public sealed class Updater : IDisposable
             bool success = InstalledVersionMatches(run.Version);
             Publish(new UpdateProgress
             {
-                Stage = success ? UpdateStage.Succeeded : UpdateStage.Failed,
+                Stage = success ? UpdateStage.Completed : UpdateStage.Failed,
                 VersionCode = run.VersionCode,
                 Error = success ? null : "INSTALL_FAILED",
             });
