@@ -32,7 +32,7 @@ internal sealed class AppHost : IDisposable
         Log = new FileLog(Path.Combine(UserDataDir, "logs", "app.log"), 512 * 1024);
         Settings = new SettingsStore();
         Log.Verbose = Settings.Current.VerboseLog;
-        Log.Warn("app", $"start {Version} ({VersionCode}) {Environment.OSVersion.VersionString} install={InstallMode.Name}");
+        Log.Warn("app", $"start {GalraVio.Core.OwConstants.Version} ({VersionCode}) {Environment.OSVersion.VersionString} install={InstallMode.Name}");
         Api = new ApiClient(Log);
         if (InstallMode.PerUser)
         {
@@ -75,7 +75,7 @@ internal sealed class AppHost : IDisposable
             {
                 // When the service asks for it, or doesn't report the
                 // updateStatus feature, quit shortly after the update starts.
-                if (p.Stage == UpdateStage.Restarting &&
+                if (p.Stage == UpdateStage.Installing &&
                     (p.CloseWindow || !svc.Features.Contains("updateStatus")))
                     _ = Task.Delay(2500).ContinueWith(_ => Quit(),
                         TaskScheduler.Default);

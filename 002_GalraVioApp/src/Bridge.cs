@@ -256,12 +256,12 @@ internal sealed class Bridge(AppHost host, Action<string> post)
                 // thread rather than on the thread reporting progress.
                 var how = await host.Updater.InstallAsync((got, total) =>
                     host.Window.Dispatcher.BeginInvoke(() =>
-                        Emit("update.progress", new JsonObject { ["received"] = got, ["total"] = total })));
+                        Emit("update.progress", new JsonObject { ["received"] = got, ["total"] = total })), ct);
                 // The quit is delayed 300 ms and not awaited, which gives the reply below time to
-                // be posted first. InPlace is reported as "installer" and every other outcome as
+                // be posted first. Installer is reported as "installer" and every other outcome as
                 // "service".
-                if (how == UpdateHow.InPlace) _ = Task.Delay(300).ContinueWith(_ => host.Quit());
-                return new JsonObject { ["how"] = how == UpdateHow.InPlace ? "installer" : "service",
+                if (how == UpdateHow.Installer) _ = Task.Delay(300).ContinueWith(_ => host.Quit());
+                return new JsonObject { ["how"] = how == UpdateHow.Installer ? "installer" : "service",
                     ["state"] = UpdateStateJson(host.Updater.CurrentUpdate) };
             }
 
