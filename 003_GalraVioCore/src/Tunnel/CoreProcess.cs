@@ -1,7 +1,8 @@
 /*
  * One running core executable: sing-box started with its config file and run folder, or Xray fed
- * its config through stdin so the server details never touch the disk. The last lines of stderr
- * are kept for error reports; Dispose kills the whole process tree.
+ * its config through stdin so the server details never touch the disk. The last lines it prints
+ * are kept for error reports (stderr, and stdout too, where Xray logs unless told a file);
+ * Dispose kills the whole process tree.
  */
 using System.Diagnostics;
 using GalraVio.Core.Logging;
@@ -12,24 +13,26 @@ public sealed class CoreProcess : IDisposable
 {
     private const int TailLines = 50;
     private readonly Process _process;
-    private readonly Queue<string> _stderr = new();
+    private readonly Queue<string> _tail = new();
 
     private CoreProcess(Process process, FileLog log)
     {
         _process = process;
-        _process.ErrorDataReceived += (_, e) =>
-        {
-            if (e.Data is null) return;
-            lock (_stderr)
-            {
-                _stderr.Enqueue(e.Data);
-                if (_stderr.Count > TailLines) _stderr.Dequeue();
-            }
-        };
-        _process.OutputDataReceived += (_, _) => { };
+        _process.ErrorDataReceived += (_, e) => Keep(e.Data);
+        _process.OutputDataReceived += (_, e) => Keep(e.Data);
         _process.BeginErrorReadLine();
         _process.BeginOutputReadLine();
         log.Info("core", $"started {Path.GetFileName(process.StartInfo.FileName)} pid={process.Id}");
+    }
+
+    private void Keep(string? line)
+    {
+        if (line is null) return;
+        lock (_tail)
+        {
+            _tail.Enqueue(line);
+            if (_tail.Count > TailLines) _tail.Dequeue();
+        }
     }
 
     /// <summary>sing-box: <c>run -c &lt;config&gt; -D &lt;runDir&gt;</c>.</summary>
@@ -66,7 +69,7 @@ public sealed class CoreProcess : IDisposable
 
     public string StderrTail
     {
-        get { lock (_stderr) return string.Join("\n", _stderr); }
+        get { lock (_tail) return string.Join("\n", _tail); }
     }
 
     public void Dispose()

@@ -51,8 +51,8 @@ public class TunnelEngineTests
         Assert.Equal(9, connected.FileId);
         Assert.Equal("DE", connected.Country);
         Assert.Equal(SplitKey.Of(SplitMode.Exclude, [new AppMatchDto { Kind = AppMatchKind.Folder, Value = @"C:\Games" }]), connected.SplitKey);
-        Assert.True(readyPort > 0);
-        Assert.True(File.Exists(Path.Combine(runDir, "config.json")));
+        var config = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(runDir, "config.json")))!;
+        Assert.Equal(config["inbounds"]!.AsArray().Single(i => i!["tag"]!.GetValue<string>() == "proxy-in")!["listen_port"]!.GetValue<int>(), readyPort);
         await log.WaitFor(s => s.State == TunnelState.Connected && s.Tx > 0 && s.Rx > 0);
 
         await engine.DisconnectAsync();
@@ -103,6 +103,7 @@ public class TunnelEngineTests
                 var error = await broken.Log.WaitFor(s => s.State == TunnelState.Error, 20);
                 Assert.Equal("ENGINE_START_FAILED", error.ErrorCode);
                 Assert.True(error.ProfilesExhausted);
+                if (dir == exiting) Assert.Contains("FATAL start service", error.ErrorMessage);
             }
         }
     }
