@@ -91,6 +91,21 @@ public class VpnControllerTests(AppFixture app)
         Assert.False(vpn.SplitDirty(new TunnelStatus { State = TunnelState.Disconnected, SplitKey = other }));
     }
 
+    [Fact]
+    public async Task Ping_times_each_reachable_target_and_gives_null_for_the_others()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var open = $"127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}";
+        var vpn = new VpnController(new ApiClient(app.Log), new RecordingTunnel(), new SettingsStore(), app.Log);
+
+        var times = (await vpn.PingAsync([open, "127.0.0.1:1", "no-such-host.invalid"], None))!.AsObject();
+        listener.Stop();
+        Assert.InRange(times[open]!.GetValue<int>(), 0, 3000);
+        Assert.Null(times["127.0.0.1:1"]);
+        Assert.Null(times["no-such-host.invalid"]);
+    }
+
     private static async Task WaitUntil(Func<bool> done)
     {
         for (var i = 0; i < 100 && !done(); i++) await Task.Delay(100);

@@ -57,6 +57,16 @@ public class WireTests
         Assert.Null(UpdateManifest.Parse(json, new Uri("https://upd.example/u.json")));
 
     [Fact]
+    public void Installer_check_wants_the_product_version_and_code_in_the_version_resource()
+    {
+        var file = typeof(OwConstants).Assembly.Location;
+        Assert.Null(InstallerCheck.Verify(file, "GalraVio.Core", OwConstants.Version, OwConstants.VersionCode));
+        Assert.NotNull(InstallerCheck.Verify(file, OwConstants.ProductName, OwConstants.Version, OwConstants.VersionCode));
+        Assert.NotNull(InstallerCheck.Verify(file, "GalraVio.Core", "9.9.9", OwConstants.VersionCode));
+        Assert.NotNull(InstallerCheck.Verify(file, "GalraVio.Core", OwConstants.Version, OwConstants.VersionCode + 1));
+    }
+
+    [Fact]
     public void FileLog_gates_info_on_verbose_tails_and_rotates()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
