@@ -153,8 +153,7 @@ internal sealed class PipeServer : IDisposable
                 break;
             case IpcCommands.ClearLogs:
                 _log.Clear();
-                try { using var _ = new FileStream(_engine.CoreLogPath, FileMode.Truncate, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete); }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+                FileLog.Truncate(_engine.CoreLogPath);
                 client.Send(ok);
                 break;
             case IpcCommands.UpdateInstall:

@@ -59,8 +59,7 @@ public sealed class LocalTunnel : ITunnel
     public Task ClearLogsAsync()
     {
         _log.Clear();
-        try { using var _ = new FileStream(_engine.CoreLogPath, FileMode.Truncate, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        FileLog.Truncate(_engine.CoreLogPath);
         return Task.CompletedTask;
     }
 
