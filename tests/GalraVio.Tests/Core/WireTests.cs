@@ -1,3 +1,4 @@
+using System.Globalization;
 using GalraVio.Core;
 using GalraVio.Core.Ipc;
 using GalraVio.Core.Logging;
@@ -88,6 +89,20 @@ public class WireTests
         log.Clear();
         Assert.Equal("", FileLog.Tail(path, 10));
         Assert.Equal("", FileLog.Tail(Path.Combine(dir, "missing.log"), 10));
+    }
+
+    [Theory]
+    [InlineData("th-TH")]
+    [InlineData("fi-FI")]
+    public void FileLog_stamps_lines_in_the_gregorian_invariant_format_whatever_the_culture(string culture)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "app.log");
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(culture);
+        try { new FileLog(path, 1 << 20).Warn("t", "line"); }
+        finally { CultureInfo.CurrentCulture = saved; }
+        var stamp = DateTime.ParseExact(FileLog.Tail(path, 1)[..23], "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+        Assert.InRange(DateTime.Now - stamp, TimeSpan.Zero, TimeSpan.FromMinutes(1));
     }
 
     [Fact]
