@@ -67,9 +67,14 @@ public sealed class CoreProcess : IDisposable
 
     public int? ExitCode => _process.HasExited ? _process.ExitCode : null;
 
+    /// <summary>Once the process has exited, waits for its output to end before reading.</summary>
     public string StderrTail
     {
-        get { lock (_tail) return string.Join("\n", _tail); }
+        get
+        {
+            if (_process.HasExited) _process.WaitForExit();
+            lock (_tail) return string.Join("\n", _tail);
+        }
     }
 
     public void Dispose()
