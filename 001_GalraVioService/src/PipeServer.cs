@@ -30,6 +30,8 @@ internal sealed class PipeServer : IDisposable
     /// </summary>
     private readonly object _gate = new();
     private readonly HashSet<PipeClient> _subscribers = [];
+    /// <summary>The newest update event broadcast, under _gate.</summary>
+    private UpdateProgress? _lastUpdate;
 
     public PipeServer(TunnelEngine engine, UpdateManager updates, FileLog log)
     {
@@ -37,7 +39,14 @@ internal sealed class PipeServer : IDisposable
         _updates = updates;
         _log = log;
         engine.StatusChanged += status => Broadcast(new IpcEvent { Status = status });
-        updates.Progress += progress => Broadcast(new IpcEvent { Event = "update", Update = progress });
+        updates.Progress += progress =>
+        {
+            lock (_gate)
+            {
+                _lastUpdate = progress;
+                Broadcast(new IpcEvent { Event = "update", Update = progress });
+            }
+        };
     }
 
     public void Start() => _ = Task.Run(AcceptLoopAsync);
@@ -128,9 +137,14 @@ internal sealed class PipeServer : IDisposable
                 client.Send(ok with { ServiceVersion = OwConstants.Version, Features = [IpcFeatures.Update, IpcFeatures.UpdateStatus] });
                 break;
             case IpcCommands.Subscribe:
+                // Read before _gate: UpdateManager raises Progress under its own lock, and the
+                // handler takes _gate. An event raised in between is newer and was kept.
+                var snapshot = _updates.Snapshot;
                 lock (_gate)
                 {
-                    client.Send(ok with { Status = _engine.Status, Update = _updates.Snapshot });
+                    if (_lastUpdate is { } last && last.Revision > (snapshot?.Revision ?? 0))
+                        snapshot = last with { CloseWindow = false };
+                    client.Send(ok with { Status = _engine.Status, Update = snapshot });
                     _subscribers.Add(client);
                 }
                 break;
