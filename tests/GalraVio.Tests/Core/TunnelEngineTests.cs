@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using GalraVio.Core.Ipc;
 using GalraVio.Core.Logging;
 using GalraVio.Core.Tunnel;
@@ -54,11 +57,36 @@ public class TunnelEngineTests
         var config = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(runDir, "config.json")))!;
         Assert.Equal(config["inbounds"]!.AsArray().Single(i => i!["tag"]!.GetValue<string>() == "proxy-in")!["listen_port"]!.GetValue<int>(), readyPort);
         await log.WaitFor(s => s.State == TunnelState.Connected && s.Tx > 0 && s.Rx > 0);
+        Assert.Equal("GET /x HTTP/1.1 -> hello", await GetThroughProxy(readyPort!.Value));
 
         await engine.DisconnectAsync();
         Assert.Equal([TunnelState.Disconnecting, TunnelState.Disconnected], log.Seen.TakeLast(2).Select(s => s.State));
         Assert.True(idled);
         Assert.False(File.Exists(Path.Combine(runDir, "config.json")));
+    }
+
+    /// <summary>An absolute-form request through the proxy port to a server on 127.0.0.1:
+    /// its request line as the server read it, and the reply's body.</summary>
+    private static async Task<string> GetThroughProxy(int proxyPort)
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var port = ((IPEndPoint)server.LocalEndpoint).Port;
+        var served = Task.Run(async () =>
+        {
+            using var peer = await server.AcceptTcpClientAsync();
+            var stream = peer.GetStream();
+            var requestLine = await new StreamReader(stream).ReadLineAsync();
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 5\r\n\r\nhello"u8.ToArray());
+            return requestLine;
+        });
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, proxyPort);
+        var proxy = client.GetStream();
+        await proxy.WriteAsync(Encoding.ASCII.GetBytes($"GET http://127.0.0.1:{port}/x HTTP/1.1\r\nHost: 127.0.0.1:{port}\r\n\r\n"));
+        var reply = await new StreamReader(proxy).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20));
+        server.Stop();
+        return $"{await served} -> {reply[(reply.IndexOf("\r\n\r\n") + 4)..]}";
     }
 
     [Fact]
