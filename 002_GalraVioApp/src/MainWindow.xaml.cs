@@ -6,7 +6,6 @@
 using System.ComponentModel;
 using System.IO;
 using System.Windows;
-using System.Windows.Interop;
 using Microsoft.Web.WebView2.Core;
 
 namespace GalraVio.App;
@@ -28,8 +27,10 @@ internal sealed partial class MainWindow : Window
 
     public async void Init(bool startHidden)
     {
-        if (startHidden) new WindowInteropHelper(this).EnsureHandle();
-        else Show();
+        // WPF attaches the content, and WebView2 then makes its own window, only on a first Show.
+        ShowActivated = !startHidden;
+        Show();
+        if (startHidden) Hide();
         try
         {
             var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(UserDataDir, "WebView2"));
@@ -60,6 +61,6 @@ internal sealed partial class MainWindow : Window
         if (_host.Quitting) return;
         e.Cancel = true;
         if (_host.Settings.Current.CloseToTray) _host.HideWindow();
-        else _host.Quit();
+        else Dispatcher.InvokeAsync(_host.Quit);
     }
 }
