@@ -282,9 +282,9 @@ public sealed partial class ApiClient
                     await RefreshAsync(token, ct);
                     continue;
                 }
-                // This is reached on a public path, after a refresh was already tried, or with no
-                // valid session.
-                if (status is 401)
+                // This is reached after a refresh was already tried, or with no valid session. A
+                // public path's 401 is the server refusing that call and falls through with its text.
+                if (status is 401 && !publicPath)
                     throw Expired("401 after refresh");
                 if (status is 403 or 451)
                     throw new BridgeException("APP_BLOCKED", ErrorText(text) ?? "blocked", status);
@@ -351,7 +351,7 @@ public sealed partial class ApiClient
                 if (status is 401 or 403)
                     throw Expired($"refresh {status}");
                 if (!resp.IsSuccessStatusCode)
-                    throw new BridgeException(status >= 500 ? "SERVER" : "NETWORK", $"refresh {status}", status);
+                    throw new BridgeException(status >= 500 ? "NETWORK" : "SERVER", $"refresh {status}", status);
                 Session? session = null;
                 try { session = SessionFrom(JsonNode.Parse(text), cur.Email); }
                 catch (System.Text.Json.JsonException) { }

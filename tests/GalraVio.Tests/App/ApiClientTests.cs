@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using GalraVio.App.Services;
 
 namespace GalraVio.Tests.App;
@@ -29,6 +30,16 @@ public class ApiClientTests(AppFixture app)
         var ex = await Assert.ThrowsAsync<BridgeException>(() => api.VerifyAsync("wrong.code@mail.example", "000000x", None));
         Assert.Equal(("WRONG_CODE", 400, "wrong code"), (ex.Code, ex.Status, ex.Message));
         Assert.False(api.LoggedIn);
+    }
+
+    [Fact]
+    public async Task A_401_on_a_public_path_carries_the_servers_text_and_keeps_the_session()
+    {
+        var api = await app.SignedInAsync();
+        var ex = await Assert.ThrowsAsync<BridgeException>(() => api.RequestAsync("POST", "auth/refresh", null,
+            new JsonObject { ["refresh_token"] = "unknown" }, None));
+        Assert.Equal((401, "invalid refresh token"), (ex.Status, ex.Message));
+        Assert.True(api.LoggedIn);
     }
 
     [Fact]
