@@ -102,9 +102,10 @@ public sealed class ServiceClient : ITunnel, IDisposable
                 SetAvailability("ok");
                 if (sub.Status is not null) SetStatus(sub.Status);
                 _log.Info("svc", $"connected to service {ServiceVersion}");
-                // Holds this iteration until the reader ends, when the pipe closes; the finally
-                // block then cleans up and the loop retries.
+                // Holds this iteration until the reader ends, when the pipe closes; availability
+                // drops, the finally block then cleans up and the loop retries.
                 await reader;
+                SetAvailability(IsInstalled() ? "stopped" : "missing");
             }
             catch (OperationCanceledException) when (_cts.IsCancellationRequested) { break; }
             catch (Exception ex) when (ex is System.TimeoutException or IOException
