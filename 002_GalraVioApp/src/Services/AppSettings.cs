@@ -137,7 +137,7 @@ public sealed class SettingsStore
         }
         // Changed is raised after the lock is released, so slow handlers do not hold up other
         // threads reading Current.
-        if (old != neo) Changed?.Invoke(old, neo);
+        if (JsonSerializer.Serialize(old, Json) != JsonSerializer.Serialize(neo, Json)) Changed?.Invoke(old, neo);
         return neo;
     }
 
@@ -183,7 +183,7 @@ public sealed class SettingsStore
             ? s.SplitMode : "off",
 
         SplitApps = (s.SplitApps ?? System.Array.Empty<SplitApp>())
-            .Where(a => !string.IsNullOrWhiteSpace(a.Path) && a.Path.Length < 1024)
+            .Where(a => a is not null && !string.IsNullOrWhiteSpace(a.Path) && a.Path.Length < 1024)
             .DistinctBy(a => a.Path.Trim().ToLowerInvariant())
             .Take(256)
             .Select(a => a with { Path = a.Path.Trim(), Name = string.IsNullOrWhiteSpace(a.Name) ? Path.GetFileNameWithoutExtension(a.Path) : a.Name.Trim() })
