@@ -205,9 +205,9 @@ internal sealed class Bridge(AppHost host, Action<string> post)
             }
             case "apps.icons":
             {
-                // Null and empty entries are removed, and at most 300 paths are kept.
+                // Null, empty and repeated entries are removed, and at most 300 paths are kept.
                 var paths = (p["paths"] as JsonArray)?.Select(x => x?.GetValue<string>())
-                    .Where(x => !string.IsNullOrEmpty(x)).Take(300).ToList() ?? new();
+                    .Where(x => !string.IsNullOrEmpty(x)).Distinct().Take(300).ToList() ?? new();
                 // Icons are read on the thread pool, and each value is stored under its own path.
                 var icons = await Task.Run(() => paths.ToDictionary(x => x, host.Apps.Icon));
                 var o = new JsonObject();
