@@ -469,8 +469,9 @@ internal sealed class UpdateManager(FileLog log)
         while (true)
         {
             // Filtering by image path ignores same-named processes that run from another folder.
-            var windows = Process.GetProcessesByName("GalraVio")
-                .Where(p => SamePath(UserSession.ImagePath(p.Id), ours)).ToList();
+            var all = Process.GetProcessesByName("GalraVio");
+            var windows = all.Where(p => SamePath(UserSession.ImagePath(p.Id), ours)).ToList();
+            foreach (var p in all.Except(windows)) p.Dispose();
             if (windows.Count == 0) return;
 
             // Once the 10 s deadline has passed, every remaining window is killed. A failure is
@@ -481,6 +482,7 @@ internal sealed class UpdateManager(FileLog log)
                 {
                     try { p.Kill(); _log.Warn("update", $"closed window pid={p.Id}"); }
                     catch (Exception ex) { _log.Warn("update", $"cannot close pid={p.Id}: {ex.Message}"); }
+                    p.Dispose();
                 }
                 return;
             }
