@@ -17,13 +17,11 @@ using GalraVio.Core;
 using GalraVio.Core.Ipc;
 using GalraVio.Core.Logging;
 using GalraVio.Core.Updates;
-using NetHttpClient = System.Net.Http.HttpClient;
-using NetHttpHandler = System.Net.Http.SocketsHttpHandler;
 
 namespace GalraVio.Service;
 
 /// <summary>
-/// <c>server.update.start</c>: fetch the update manifest, download and verify the
+/// <c>updateInstall</c>: fetch the update manifest, download and verify the
 /// installer, then run it with /quiet /norestart. A marker in the locked-down update
 /// folder lets the window be reopened once the installer has finished.
 /// </summary>
@@ -161,7 +159,7 @@ internal sealed class UpdateManager(FileLog log)
             var manifestUrl = ManifestUrl();
             // ConnectTimeout limits each connection attempt. Overall limits come from per-request
             // tokens: 30 s for the manifest, 30 min for the installer.
-            using var http = new NetHttpClient(new NetHttpHandler
+            using var http = new HttpClient(new SocketsHttpHandler
             {
                 ConnectTimeout = TimeSpan.FromSeconds(15),
             })
@@ -376,7 +374,7 @@ internal sealed class UpdateManager(FileLog log)
     // Download
     // -------------------------------------------------------------------------
 
-    private async Task<(string Error, string Detail)?> DownloadAsync(NetHttpClient http, UpdateArtifact a, string file, int code)
+    private async Task<(string Error, string Detail)?> DownloadAsync(HttpClient http, UpdateArtifact a, string file, int code)
     {
         try
         {

@@ -90,7 +90,7 @@ public sealed record TunnelStatus
     /// with — an app-split change forces a reconnect instead of being
     /// reported as connected while still running the old split.</summary>
     public string SplitKey { get; init; }
-    /// <summary>live_health_checks.md — which connect attempt the supervisor has
+    /// <summary>Which connect attempt the supervisor has
     /// reached, for "این فایل کانفیگ در دسترس نیست – تلاش X از Y". Only ever
     /// changes mid-connect; once it finishes, this field goes back to zero.</summary>
     public int Attempt { get; init; }
