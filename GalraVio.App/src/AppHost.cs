@@ -76,7 +76,7 @@ internal sealed class AppHost : IDisposable
                 // When the service asks for it, or doesn't report the
                 // updateStatus feature, quit shortly after the update starts.
                 if (p.Stage == UpdateStage.Installing &&
-                    (p.CloseWindow || !svc.Features.Contains("updateStatus")))
+                    (p.CloseWindow || !svc.Features.Contains(IpcFeatures.UpdateStatus)))
                     _ = Task.Delay(2500).ContinueWith(_ => Quit(),
                         TaskScheduler.Default);
             };

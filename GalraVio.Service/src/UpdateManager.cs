@@ -222,7 +222,7 @@ internal sealed class UpdateManager(FileLog log)
             using var hold = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
             // A non-null result is the rejection reason. The product name, version name and code
             // are checked against the file.
-            var bad = InstallerCheck.Verify(file, "GalraVio VPN", manifest.VersionName, code);
+            var bad = InstallerCheck.Verify(file, OwConstants.ProductName, manifest.VersionName, code);
             if (bad is not null)
             {
                 // The hold handle must be closed first, because its share mode does not allow

@@ -289,7 +289,7 @@ public sealed class SubscriptionProfileCache
 
             // One on-disk profile. Never let an older response replace a newer success for the
             // same account, even when both have valid keys and timestamps.
-            entry = entry with { FormatVersion = 2 };
+            entry = entry with { FormatVersion = GalraVio.Core.Vless.KeyCache.CurrentFormatVersion };
             // An unusable entry is dropped and the stored profile stays as it was.
             if (!entry.IsUsable(DateTimeOffset.UtcNow))
             {

@@ -14,6 +14,7 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
 using System.Text.Json;
+using GalraVio.Core;
 using GalraVio.Core.Ipc;
 using GalraVio.Core.Logging;
 
@@ -22,8 +23,6 @@ namespace GalraVio.App.Services;
 /// <summary>Клиент сервисного канала. Реализует <see cref="ITunnel"/>.</summary>
 public sealed class ServiceClient : ITunnel, IDisposable
 {
-    const string Pipe = "GalraVioVPN.Service.v1";
-
     private readonly FileLog _log;
     private readonly CancellationTokenSource _cts = new();
     private NamedPipeClientStream? _pipe;
@@ -75,7 +74,7 @@ public sealed class ServiceClient : ITunnel, IDisposable
         {
             try
             {
-                var pipe = new NamedPipeClientStream(".", Pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
+                var pipe = new NamedPipeClientStream(".", OwConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 // Waits up to two seconds; a timeout lands in the catch that reports the service
                 // as stopped or missing.
                 await pipe.ConnectAsync(2000, _cts.Token);
@@ -95,10 +94,10 @@ public sealed class ServiceClient : ITunnel, IDisposable
                 // The reader must already be running, or the hello reply would never complete its
                 // pending entry.
                 var reader = Task.Run(() => ReadLoopAsync(pipe));
-                var hello = await CallAsync(new IpcRequest { Cmd = "hello" }, TimeSpan.FromSeconds(5));
+                var hello = await CallAsync(new IpcRequest { Cmd = IpcCommands.Hello }, TimeSpan.FromSeconds(5));
                 ServiceVersion = hello.ServiceVersion;
                 Features = hello.Features ?? [];
-                var sub = await CallAsync(new IpcRequest { Cmd = "subscribe" }, TimeSpan.FromSeconds(5));
+                var sub = await CallAsync(new IpcRequest { Cmd = IpcCommands.Subscribe }, TimeSpan.FromSeconds(5));
                 SetAvailability("ok");
                 if (sub.Status is not null) SetStatus(sub.Status);
                 _log.Info("svc", $"connected to service {ServiceVersion}");
@@ -154,7 +153,7 @@ public sealed class ServiceClient : ITunnel, IDisposable
     {
         // Reading Status throws when no service of that name exists, so reaching return true means
         // it is installed.
-        try { using var sc = new ServiceController("GalraVioVPN"); _ = sc.Status; return true; }
+        try { using var sc = new ServiceController(OwConstants.ServiceName); _ = sc.Status; return true; }
         catch { return false; }
     }
 
@@ -191,7 +190,7 @@ public sealed class ServiceClient : ITunnel, IDisposable
                 {
                     // A reply applies update state when it carries one, or when its features
                     // include updateStatus, in which case a null update can clear the current one.
-                    if (resp.Update is not null || (resp.Features?.Contains("updateStatus") ?? false))
+                    if (resp.Update is not null || (resp.Features?.Contains(IpcFeatures.UpdateStatus) ?? false))
                         ApplyUpdateState(resp.Update, ref updateRevision);
                     // Replies whose id is no longer pending, such as one arriving after a timeout,
                     // are dropped.
@@ -245,7 +244,7 @@ public sealed class ServiceClient : ITunnel, IDisposable
 
     public async Task<string?> ConnectAsync(ConnectRequest request)
     {
-        var r = await CallAsync(new IpcRequest { Cmd = "connect", Connect = request });
+        var r = await CallAsync(new IpcRequest { Cmd = IpcCommands.Connect, Connect = request });
         // Returns null on success, otherwise the service's error code, or INTERNAL when none is
         // given.
         return r.Ok ? null : r.Error ?? "INTERNAL";
@@ -256,27 +255,27 @@ public sealed class ServiceClient : ITunnel, IDisposable
         // Does nothing unless connected, so disconnecting while the service is down does not
         // throw.
         if (Availability != "ok") return;
-        await CallAsync(new IpcRequest { Cmd = "disconnect" });
+        await CallAsync(new IpcRequest { Cmd = IpcCommands.Disconnect });
     }
 
     /// <summary>Лог ядра для окна «Логи»; пустая строка, если служба недоступна</summary>
     public async Task<string> CoreLogAsync(int lines)
     {
         if (Availability != "ok") return "";
-        var r = await CallAsync(new IpcRequest { Cmd = "coreLog", Lines = lines });
+        var r = await CallAsync(new IpcRequest { Cmd = IpcCommands.CoreLog, Lines = lines });
         return r.Text ?? "";
     }
     /// <summary>Лог службы для окна «Логи»; пустая строка, если служба недоступна</summary>
     public async Task<string> EngineLogAsync(int lines)
     {
         if (Availability != "ok") return "";
-        var r = await CallAsync(new IpcRequest { Cmd = "serviceLog", Lines = lines });
+        var r = await CallAsync(new IpcRequest { Cmd = IpcCommands.ServiceLog, Lines = lines });
         return r.Text ?? "";
     }
     public async Task ClearLogsAsync()
     {
         if (Availability != "ok") return;
-        await CallAsync(new IpcRequest { Cmd = "clearLogs" });
+        await CallAsync(new IpcRequest { Cmd = IpcCommands.ClearLogs });
     }
 
     public void Dispose()

@@ -103,7 +103,7 @@ public sealed class Updater : IDisposable
             var svc = _service;
             return svc is not null
                 && svc.Availability == "ok"
-                && svc.Features.Contains("update");
+                && svc.Features.Contains(IpcFeatures.Update);
         }
     }
 
@@ -262,7 +262,7 @@ public sealed class Updater : IDisposable
         try
         {
             _log.Warn("update", "asking service to install the update");
-            var ack = await service.CallAsync(new IpcRequest { Cmd = "updateInstall" });
+            var ack = await service.CallAsync(new IpcRequest { Cmd = IpcCommands.UpdateInstall });
             if (!ack.Ok)
             {
                 // On BUSY, an older service without "updateStatus" cannot report progress, so a
@@ -270,7 +270,7 @@ public sealed class Updater : IDisposable
                 // result is InProgress rather than an error.
                 if (ack.Error == "BUSY")
                 {
-                    if (!service.Features.Contains("updateStatus") &&
+                    if (!service.Features.Contains(IpcFeatures.UpdateStatus) &&
                         !IsActive(CurrentUpdate))
                         FollowLegacyInstall(u);
                     if (IsActive(CurrentUpdate))
@@ -336,7 +336,7 @@ public sealed class Updater : IDisposable
         // Per-user builds and services that report "updateStatus" themselves never need process
         // probing.
         if (InstallMode.PerUser || (_service is { Availability: "ok" } &&
-                                    _service.Features.Contains("updateStatus")))
+                                    _service.Features.Contains(IpcFeatures.UpdateStatus)))
             return false;
         if (!LegacyInstallerRunning(update.VersionCode)) return false;
         FollowLegacyInstall(update);

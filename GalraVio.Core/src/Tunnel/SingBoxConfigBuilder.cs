@@ -104,7 +104,7 @@ public static class SingBoxConfigBuilder
             {
                 ["type"] = "tun",
                 ["tag"] = TunTag,
-                ["interface_name"] = "GalraVio",
+                ["interface_name"] = OwConstants.TunInterfaceName,
                 ["address"] = new JsonArray("172.19.0.1/30"),
                 ["mtu"] = o.Mtu,
                 ["auto_route"] = true,

@@ -165,9 +165,9 @@ public sealed class TunnelEngine : IDisposable
         if (profiles.Length is > MaxProfiles or 0)
         {
             _log.Warn("tunnel", "no valid subscription profile list");
-            return "BAD_KEY";
+            return TunnelErrors.BadKey;
         }
-        if (!ProfilesAreFresh(req)) return "PROFILES_EXPIRED";
+        if (!ProfilesAreFresh(req)) return TunnelErrors.ProfilesExpired;
         var apps = ValidateApps(req.Apps);
         if (apps == null) return "BAD_REQUEST";
 
@@ -176,7 +176,7 @@ public sealed class TunnelEngine : IDisposable
         await _opLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            if (!ProfilesAreFresh(req)) return "PROFILES_EXPIRED";
+            if (!ProfilesAreFresh(req)) return TunnelErrors.ProfilesExpired;
             // Replaces the old session without publishing Disconnected or running the idle hook,
             // so the status moves straight to the new session's Connecting.
             await StopSessionAsync(publishDisconnected: false, idle: false).ConfigureAwait(false);
@@ -338,7 +338,7 @@ public sealed class TunnelEngine : IDisposable
             if (!nic.Supports(NetworkInterfaceComponent.IPv4)) continue;
             // Skipped by name, so the tunnel adapter is never returned as the upstream even if
             // Windows would route through it.
-            if (nic.Name.Equals("GalraVio", StringComparison.OrdinalIgnoreCase)) continue;
+            if (nic.Name.Equals(OwConstants.TunInterfaceName, StringComparison.OrdinalIgnoreCase)) continue;
             try
             {
                 var v4 = nic.GetIPProperties().GetIPv4Properties();
@@ -542,7 +542,7 @@ public sealed class TunnelEngine : IDisposable
                         {
                             StopCore();
                             _m.Idle();
-                            Publish(TunnelState.Error, "PROXY_SET_FAILED", "system proxy");
+                            Publish(TunnelState.Error, TunnelErrors.ProxySetFailed, "system proxy");
                             return;
                         }
                         Publish(TunnelState.Connected);
@@ -591,7 +591,7 @@ public sealed class TunnelEngine : IDisposable
                 Log.Error("tunnel", "session crashed", ex);
                 StopCore();
                 _m.Idle();
-                Publish(TunnelState.Error, "INTERNAL", ex.Message);
+                Publish(TunnelState.Error, TunnelErrors.Internal, ex.Message);
             }
         }
 
@@ -603,11 +603,11 @@ public sealed class TunnelEngine : IDisposable
             // These preconditions return errors without starting any process; TunnelErrors decides
             // which of them the loop retries.
             if (!ProfilesAreFresh(_req))
-                return (false, "PROFILES_EXPIRED", null, false);
+                return (false, TunnelErrors.ProfilesExpired, null, false);
             if (!File.Exists(O.CoreExePath) || !File.Exists(O.XrayExePath))
-                return (false, "CORE_MISSING", "sing-box or Xray is missing", false);
+                return (false, TunnelErrors.CoreMissing, "sing-box or Xray is missing", false);
             if (!NetworkInterface.GetIsNetworkAvailable())
-                return (false, "NO_NETWORK", "no network", false);
+                return (false, TunnelErrors.NoNetwork, "no network", false);
 
             // OrderBy on a bool sorts false first and is stable, so the pinned profile leads and
             // the rest keep their order; with no pin every key is true and the order does not
@@ -617,7 +617,7 @@ public sealed class TunnelEngine : IDisposable
                         .OrderBy(index => index != _pinnedProfile)
                         .Select(index => ResolveProfileAsync(index, ct))).ConfigureAwait(false);
             if (!ProfilesAreFresh(_req))
-                return (false, "PROFILES_EXPIRED", null, false);
+                return (false, TunnelErrors.ProfilesExpired, null, false);
             var profileCount = _profiles.Count;
             // Address rank is the outer loop and profile the inner one: if profile A has 3
             // addresses and B has one, the order is A0, B0, A1, A2.
@@ -634,7 +634,7 @@ public sealed class TunnelEngine : IDisposable
                 // lookup failed has none.
                 if (i >= addresses.Count) continue;
                 if (!ProfilesAreFresh(_req))
-                    return (false, "PROFILES_EXPIRED", null, false);
+                    return (false, TunnelErrors.ProfilesExpired, null, false);
                 var key = _profiles[profileIndex]; var ip = addresses[i];
                 var profile = $"{profileIndex + 1}/{profileCount}";
                 attemptedProfiles.Add(profileIndex);
@@ -691,13 +691,13 @@ public sealed class TunnelEngine : IDisposable
             // the first DNS error, then no addresses at all; each of these reports the profiles as
             // exhausted.
             if (probeFailed)
-                return (false, "PROBE_FAILED", "subscription profiles failed", true);
+                return (false, TunnelErrors.ProbeFailed, "subscription profiles failed", true);
             if (coreFailure != null)
-                return (false, "ENGINE_START_FAILED", coreFailure, true);
+                return (false, TunnelErrors.EngineStartFailed, coreFailure, true);
             var dnsError = candidates.Select(candidate => candidate.Error).FirstOrDefault(error => error != null);
             return dnsError != null
-                ? (false, "NO_NETWORK", dnsError, true)
-                : (false, "SERVER_UNREACHABLE", "no addresses", true);
+                ? (false, TunnelErrors.NoNetwork, dnsError, true)
+                : (false, TunnelErrors.ServerUnreachable, "no addresses", true);
         }
 
         /// <summary>
@@ -914,7 +914,7 @@ public sealed class TunnelEngine : IDisposable
                     var w = Stopwatch.StartNew();
                     // Only the headers are awaited; the body is never read.
                     using var resp = await http.GetAsync(
-                        "https://www.gstatic.com/generate_204",
+                        OwConstants.ProbeUrl,
                         HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
                     // The latency covers the local inbound and the full round trip through the
                     // server.
@@ -943,12 +943,12 @@ public sealed class TunnelEngine : IDisposable
                 if (_core is null or { HasExited: true })
                 {
                     Log.Warn("tunnel", "core died: " + LastLines(_core?.StderrTail ?? "", 3));
-                    return ("ENGINE_DIED", "core exited");
+                    return (TunnelErrors.EngineDied, "core exited");
                 }
                 if (_xray is { HasExited: true })
                 {
                     Log.Warn("tunnel", "Xray died: " + LastLines(_xray.StderrTail, 3));
-                    return ("ENGINE_DIED", "Xray exited");
+                    return (TunnelErrors.EngineDied, "Xray exited");
                 }
                 // A nudged check gets three probe attempts to ride out a network change, while a
                 // timed check gets one.
@@ -957,11 +957,11 @@ public sealed class TunnelEngine : IDisposable
                 failures++;
                 Log.Warn("tunnel", $"watchdog probe failed ({failures})");
                 // One flaky probe is not a dead tunnel; two in a row are.
-                if (failures >= 2) return ("SERVER_UNREACHABLE", "watchdog");
+                if (failures >= 2) return (TunnelErrors.ServerUnreachable, "watchdog");
             }
             // Reached only when cancelled between waits; the caller checks cancellation and
             // discards this result.
-            return ("INTERNAL", "cancelled");
+            return (TunnelErrors.Internal, "cancelled");
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ public sealed record KeyCache
         FileId > 0 &&
         FetchedAt > 0 &&
         ExpiresAt > FetchedAt &&
-        ExpiresAt - FetchedAt <= 120L &&
+        ExpiresAt - FetchedAt <= KeyProfiles.MaxSnapshotAgeSeconds &&
         AccessUrls is { Count: > 0 } &&
         AccessUrls.SequenceEqual(KeyProfiles.Ordered(AccessUrls), StringComparer.Ordinal);
 
