@@ -189,8 +189,7 @@ internal sealed class Bridge(AppHost host, Action<string> post)
             case "apps.list":
             {
                 var list = await host.Apps.ListAsync();
-                // The cast to JsonNode? lets the array constructor accept the items.
-                return new JsonArray(list.Select(a => (JsonNode?)AppJson(a)).ToArray());
+                return new JsonArray(list.Select(AppJson).ToArray());
             }
             case "apps.browse":
             {

@@ -249,8 +249,7 @@ public sealed class Updater : IDisposable
         {
             if (service.Availability != "ok")
             {
-                var update = CurrentUpdate;
-                if (update?.Stage != UpdateStage.Installing)
+                if (CurrentUpdate?.Stage != UpdateStage.Installing)
                     done.TrySetException(new BridgeException("SERVICE_UNAVAILABLE", "service went away", 0));
             }
         }

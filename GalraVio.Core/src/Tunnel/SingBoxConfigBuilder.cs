@@ -164,7 +164,7 @@ public static class SingBoxConfigBuilder
             // The xray bridge process itself is kept off the tunnel.
             rules.Insert(1, new JsonObject
             {
-                ["process_path_regex"] = new JsonArray((JsonNode)new AppMatch(AppMatchKind.Exe, bridge.ExecutablePath).ToGoRegex()),
+                ["process_path_regex"] = new JsonArray(new AppMatch(AppMatchKind.Exe, bridge.ExecutablePath).ToGoRegex()),
                 ["action"] = "route",
                 ["outbound"] = DirectTag,
             });
@@ -194,7 +194,7 @@ public static class SingBoxConfigBuilder
         rules.Add(new JsonObject
         {
             ["network"] = "tcp",
-            ["port"] = new JsonArray((JsonNode)25, 465, 587),
+            ["port"] = new JsonArray(25, 465, 587),
             ["action"] = "reject",
         });
         // QUIC is rejected so browsers fall back to TCP.

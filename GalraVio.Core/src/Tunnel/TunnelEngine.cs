@@ -546,9 +546,8 @@ public sealed class TunnelEngine : IDisposable
                             return;
                         }
                         Publish(TunnelState.Connected);
-                        (var livenessErr, var livenessDetail) = await RunConnectedAsync(ct).ConfigureAwait(false);
+                        (err, detail) = await RunConnectedAsync(ct).ConfigureAwait(false);
                         if (ct.IsCancellationRequested) return; // user asked to stop; no error
-                        (err, detail) = (livenessErr, livenessDetail);
                     }
                     // After a connected stretch, err and detail hold the watchdog's failure, and
                     // profilesExhausted keeps the false from the successful establish.
@@ -728,8 +727,7 @@ public sealed class TunnelEngine : IDisposable
         private async Task<List<string>> CandidatesAsync(
             VlessConfig key, string? pinned, CancellationToken ct)
         {
-            var host = key.Host;
-            var resolved = await Dns.GetHostAddressesAsync(host, ct).ConfigureAwait(false);
+            var resolved = await Dns.GetHostAddressesAsync(key.Host, ct).ConfigureAwait(false);
             // Only IPv4 addresses are kept, deduplicated and sorted ordinally, so ties in the
             // ranking below keep a fixed order.
             var ips = resolved.Where(a => a.AddressFamily == AddressFamily.InterNetwork)
@@ -786,8 +784,7 @@ public sealed class TunnelEngine : IDisposable
                 if (O.Inbound == CoreInbound.SystemProxy && _proxyPort == 0)
                     _proxyPort = FreePort(_probePort, _ctrlPort);
                 // 16 random bytes give a 32-character hex token for the controller.
-                var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-                _secret = secret;
+                _secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                 var overrides = O.OverridesPath != null
                     ? CoreOverrides.Load(O.OverridesPath, Log)
                     : new CoreOverrides(null);
@@ -829,7 +826,7 @@ public sealed class TunnelEngine : IDisposable
                     LogPath = O.CoreLogPath,
                     ProbePort = _probePort,
                     ControllerPort = _ctrlPort,
-                    ControllerSecret = secret,
+                    ControllerSecret = _secret,
                     Mtu = overrides.Mtu ?? 9000
                 };
                 var configPath = Path.Combine(O.RunDir, "config.json");
