@@ -193,8 +193,8 @@ internal sealed class Bridge(AppHost host, Action<string> post)
             }
             case "apps.browse":
             {
-                var en = Strings.For(host.Settings.Current);
-                var dlg = new OpenFileDialog { Title = en.ChooseExe, Filter = en.ExeFilter, CheckFileExists = true, Multiselect = false };
+                var strings = Strings.For(host.Settings.Current);
+                var dlg = new OpenFileDialog { Title = strings.ChooseExe, Filter = strings.ExeFilter, CheckFileExists = true, Multiselect = false };
                 // Closing or cancelling the dialog becomes a CANCELLED error rather than a null
                 // result.
                 if (dlg.ShowDialog(host.Window) != true)
@@ -228,10 +228,10 @@ internal sealed class Bridge(AppHost host, Action<string> post)
                 return null;
             case "logs.export":
             {
-                var sen = Strings.For(host.Settings.Current);
+                var strings = Strings.For(host.Settings.Current);
                 var dlg = new SaveFileDialog
                 {
-                    Title = sen.SaveLog,
+                    Title = strings.SaveLog,
                     FileName = $"galravio-log-{DateTime.Now:yyyyMMdd-HHmm}.txt",
                     Filter = "Text (*.txt)|*.txt",
                 };

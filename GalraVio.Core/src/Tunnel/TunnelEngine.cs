@@ -81,7 +81,7 @@ public sealed class TunnelEngine : IDisposable
     private static extern uint GetBestInterface(uint destination, out uint index);
 
     private readonly FileLog _log;
-    private readonly TunnelEngineOptions _o;
+    private readonly TunnelEngineOptions _options;
     /// <summary>
     /// Serializes ConnectAsync and DisconnectAsync so only one of them starts or stops a session at
     /// a time.
@@ -103,7 +103,7 @@ public sealed class TunnelEngine : IDisposable
     public TunnelEngine(FileLog log, TunnelEngineOptions options)
     {
         _log = log;
-        _o = options;
+        _options = options;
         // Removes a config.json that an earlier run may have left behind.
         DeleteCoreConfig();
         // Address changes on any adapter wake the current session's watchdog; Dispose
@@ -119,7 +119,7 @@ public sealed class TunnelEngine : IDisposable
     {
         try
         {
-            File.Delete(Path.Combine(_o.RunDir, "config.json"));
+            File.Delete(Path.Combine(_options.RunDir, "config.json"));
         }
         catch (DirectoryNotFoundException)
         {
@@ -147,7 +147,7 @@ public sealed class TunnelEngine : IDisposable
     public TunnelStatus Status { get { lock (_statusLock) return _status; } }
 
     /// <summary>Path of the core log worker, for the UI to read incrementally.</summary>
-    public string CoreLogPath => _o.CoreLogPath;
+    public string CoreLogPath => _options.CoreLogPath;
 
     /// <summary>
     /// Returns null once a session has been started, or an error code: BAD_KEY, PROFILES_EXPIRED or
@@ -223,7 +223,7 @@ public sealed class TunnelEngine : IDisposable
             // Waits for the loop, up to its own timeout, and for the processes to be disposed
             // before DNS is flushed.
             await old.StopAsync().ConfigureAwait(false);
-            if (_o.Inbound == CoreInbound.Tun) FlushDns();
+            if (_options.Inbound == CoreInbound.Tun) FlushDns();
         }
         if (idle) Idle();
         if (publishDisconnected) Publish(TunnelStatus.Disconnected);
@@ -245,7 +245,7 @@ public sealed class TunnelEngine : IDisposable
     {
         try
         {
-            _o.OnReady?.Invoke(port);
+            _options.OnReady?.Invoke(port);
             return true;
         }
         catch (Exception ex)
@@ -261,7 +261,7 @@ public sealed class TunnelEngine : IDisposable
     /// </summary>
     private void Idle()
     {
-        try { _o.OnIdle?.Invoke(); } catch (Exception ex) { _log.Error("tunnel", "idle hook", ex); }
+        try { _options.OnIdle?.Invoke(); } catch (Exception ex) { _log.Error("tunnel", "idle hook", ex); }
     }
 
     /// <summary>
@@ -369,7 +369,7 @@ public sealed class TunnelEngine : IDisposable
         /// <summary>
         /// The owning engine, used for its log, options, status publishing and hooks.
         /// </summary>
-        private readonly TunnelEngine _m;
+        private readonly TunnelEngine _engine;
         private readonly ConnectRequest _req;
         private readonly IReadOnlyList<VlessConfig> _profiles;
         private readonly List<AppMatch> _apps;
@@ -437,15 +437,15 @@ public sealed class TunnelEngine : IDisposable
         public Session(TunnelEngine m, ConnectRequest req,
             IReadOnlyList<VlessConfig> profiles, List<AppMatch> apps)
         {
-            _m = m;
+            _engine = m;
             _req = req;
             _profiles = profiles;
             _apps = apps;
             _splitKey = SplitKey.Of(req.SplitMode, apps.Select(a => new AppMatchDto { Kind = a.Kind, Value = a.Value }));
         }
 
-        private FileLog Log => _m._log;
-        private TunnelEngineOptions O => _m._o;
+        private FileLog Log => _engine._log;
+        private TunnelEngineOptions Options => _engine._options;
 
         /// <summary>
         /// Keeps the task so StopAsync can wait for the loop to finish.
@@ -499,7 +499,7 @@ public sealed class TunnelEngine : IDisposable
             // Keeps a stopping session from overwriting the engine's Disconnecting or Disconnected
             // status or a newer session's status.
             if (_cts.IsCancellationRequested) return;
-            _m.Publish(Base(state) with
+            _engine.Publish(Base(state) with
             {
                 ErrorCode = error,
                 ErrorMessage = message,
@@ -516,7 +516,7 @@ public sealed class TunnelEngine : IDisposable
         private async Task RunAsync(CancellationToken ct)
         {
             Log.Info("tunnel",
-                $"connect file={_req.FileId} country={_req.Country} split={_req.SplitMode} apps={_apps.Count} profiles={_profiles.Count} inbound={O.Inbound}");
+                $"connect file={_req.FileId} country={_req.Country} split={_req.SplitMode} apps={_apps.Count} profiles={_profiles.Count} inbound={Options.Inbound}");
             try
             {
                 // Outer attempts cover transport failures (dead server, network
@@ -538,10 +538,10 @@ public sealed class TunnelEngine : IDisposable
                         if (_since == 0) _since = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                         // The ready hook gets the proxy port only in system proxy mode; if the
                         // hook throws, the session ends with an error that is never retried.
-                        if (!_m.Ready(O.Inbound == CoreInbound.SystemProxy ? _proxyPort : 0))
+                        if (!_engine.Ready(Options.Inbound == CoreInbound.SystemProxy ? _proxyPort : 0))
                         {
                             StopCore();
-                            _m.Idle();
+                            _engine.Idle();
                             Publish(TunnelState.Error, TunnelErrors.ProxySetFailed, "system proxy");
                             return;
                         }
@@ -564,7 +564,7 @@ public sealed class TunnelEngine : IDisposable
                     {
                         StopCore();
                         Log.Warn("tunnel", "giving up: " + err + " " + detail);
-                        _m.Idle();
+                        _engine.Idle();
                         Publish(TunnelState.Error, err, detail, profilesExhausted);
                         return;
                     }
@@ -589,7 +589,7 @@ public sealed class TunnelEngine : IDisposable
                 // hook runs and INTERNAL is published.
                 Log.Error("tunnel", "session crashed", ex);
                 StopCore();
-                _m.Idle();
+                _engine.Idle();
                 Publish(TunnelState.Error, TunnelErrors.Internal, ex.Message);
             }
         }
@@ -603,7 +603,7 @@ public sealed class TunnelEngine : IDisposable
             // which of them the loop retries.
             if (!ProfilesAreFresh(_req))
                 return (false, TunnelErrors.ProfilesExpired, null, false);
-            if (!File.Exists(O.CoreExePath) || !File.Exists(O.XrayExePath))
+            if (!File.Exists(Options.CoreExePath) || !File.Exists(Options.XrayExePath))
                 return (false, TunnelErrors.CoreMissing, "sing-box or Xray is missing", false);
             if (!NetworkInterface.GetIsNetworkAvailable())
                 return (false, TunnelErrors.NoNetwork, "no network", false);
@@ -644,7 +644,7 @@ public sealed class TunnelEngine : IDisposable
                 var readiness = start ?? await WaitCoreReadyAsync(ct).ConfigureAwait(false);
                 // Only a core that started but never became ready gets one more start, and only in
                 // system proxy mode, where the proxy port is the one kept across starts.
-                if (start == null && readiness != null && O.Inbound == CoreInbound.SystemProxy)
+                if (start == null && readiness != null && Options.Inbound == CoreInbound.SystemProxy)
                 {
                     // Another process (often the previous core, when Windows
                     // recycles its socket) grabbed the port between selection
@@ -774,19 +774,19 @@ public sealed class TunnelEngine : IDisposable
             StopCore();
             try
             {
-                Directory.CreateDirectory(O.RunDir);
+                Directory.CreateDirectory(Options.RunDir);
                 // Ports are taken in a fixed order, each excluding the earlier ones, so no two
                 // inbounds share a port.
                 _probePort = FreePort(_proxyPort);
                 _ctrlPort = FreePort(_proxyPort, _probePort);
                 // The proxy port is allocated only when unset, so restarts in system proxy mode
                 // reuse it.
-                if (O.Inbound == CoreInbound.SystemProxy && _proxyPort == 0)
+                if (Options.Inbound == CoreInbound.SystemProxy && _proxyPort == 0)
                     _proxyPort = FreePort(_probePort, _ctrlPort);
                 // 16 random bytes give a 32-character hex token for the controller.
                 _secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-                var overrides = O.OverridesPath != null
-                    ? CoreOverrides.Load(O.OverridesPath, Log)
+                var overrides = Options.OverridesPath != null
+                    ? CoreOverrides.Load(Options.OverridesPath, Log)
                     : new CoreOverrides(null);
                 _bridgePort = FreePort(_probePort, _ctrlPort, _proxyPort);
                 // Xray listens on the bridge port with a fixed username and a fresh 48-character
@@ -795,10 +795,10 @@ public sealed class TunnelEngine : IDisposable
                     _bridgePort,
                     "galravio",
                     Convert.ToHexString(RandomNumberGenerator.GetBytes(24)),
-                    O.XrayExePath);
+                    Options.XrayExePath);
                 // Only TUN mode hands Xray the physical adapter for reaching the server; otherwise
                 // it gets null.
-                var upstreamInterface = O.Inbound == CoreInbound.Tun
+                var upstreamInterface = Options.Inbound == CoreInbound.Tun
                     ? FindUpstreamInterface(serverIp) : null;
                 var xrayConfig = XrayConfigBuilder.BuildJson(
                     key,
@@ -810,33 +810,33 @@ public sealed class TunnelEngine : IDisposable
                     upstreamInterface);
                 // Xray starts before sing-box so the bridge that sing-box points at already
                 // exists.
-                _xray = CoreProcess.StartXray(bridge.ExecutablePath, xrayConfig, O.RunDir, Log);
+                _xray = CoreProcess.StartXray(bridge.ExecutablePath, xrayConfig, Options.RunDir, Log);
                 // The MTU comes from the overrides file when it sets one, and is 9000 otherwise.
                 var build = new CoreBuildOptions
                 {
                     Key = key,
                     XrayBridge = bridge,
-                    Inbound = O.Inbound,
+                    Inbound = Options.Inbound,
                     ProxyPort = _proxyPort,
                     SplitMode = _req.SplitMode,
                     Apps = _apps,
-                    SelfFolders = O.SelfFolders,
+                    SelfFolders = Options.SelfFolders,
                     BlockAds = _req.BlockAds,
                     Verbose = _req.Verbose,
-                    LogPath = O.CoreLogPath,
+                    LogPath = Options.CoreLogPath,
                     ProbePort = _probePort,
                     ControllerPort = _ctrlPort,
                     ControllerSecret = _secret,
                     Mtu = overrides.Mtu ?? 9000
                 };
-                var configPath = Path.Combine(O.RunDir, "config.json");
-                Directory.CreateDirectory(Path.GetDirectoryName(O.CoreLogPath)!);
+                var configPath = Path.Combine(Options.RunDir, "config.json");
+                Directory.CreateDirectory(Path.GetDirectoryName(Options.CoreLogPath)!);
                 // Rotates the sing-box log before each start once it exceeds 4 MiB.
-                TrimLog(O.CoreLogPath, 4 * 1024 * 1024);
+                TrimLog(Options.CoreLogPath, 4 * 1024 * 1024);
                 // The config holds the server details; StopCore and the engine constructor delete
                 // it.
                 File.WriteAllText(configPath, SingBoxConfigBuilder.BuildJson(build));
-                _core = CoreProcess.Start(O.CoreExePath, configPath, O.RunDir, Log);
+                _core = CoreProcess.Start(Options.CoreExePath, configPath, Options.RunDir, Log);
                 return null;
             }
             catch (Exception ex)
@@ -1007,7 +1007,7 @@ public sealed class TunnelEngine : IDisposable
                             // Publishes only while the engine shows Connected, so traffic lines
                             // never turn a Reconnecting or Disconnecting status back into
                             // Connected.
-                            if (now - lastPublish >= 900 && _m.Status.State == TunnelState.Connected)
+                            if (now - lastPublish >= 900 && _engine.Status.State == TunnelState.Connected)
                             {
                                 lastPublish = now;
                                 Publish(TunnelState.Connected);
@@ -1039,7 +1039,7 @@ public sealed class TunnelEngine : IDisposable
             if (xray != null) { try { xray.Dispose(); } catch (Exception ex) { Log.Error("tunnel", "Xray stop", ex); } }
             // Rates drop to 0, while the totals keep counting across restarts.
             _rxRate = _txRate = 0;
-            _m.DeleteCoreConfig(); // contains node uuid/host
+            _engine.DeleteCoreConfig(); // contains node uuid/host
         }
 
         /// <summary>
