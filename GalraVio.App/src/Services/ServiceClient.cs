@@ -247,7 +247,7 @@ public sealed class ServiceClient : ITunnel, IDisposable
         var r = await CallAsync(new IpcRequest { Cmd = IpcCommands.Connect, Connect = request });
         // Returns null on success, otherwise the service's error code, or INTERNAL when none is
         // given.
-        return r.Ok ? null : r.Error ?? "INTERNAL";
+        return r.Ok ? null : r.Error ?? TunnelErrors.Internal;
     }
 
     public async Task DisconnectAsync()
